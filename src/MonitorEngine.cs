@@ -142,7 +142,7 @@ public class MonitorEngine : IDisposable
         finally { _gate.Release(); }
     }
 
-    private static async Task<(bool up, long ms)> PingCheck(string host)
+    internal static async Task<(bool up, long ms)> PingCheck(string host)
     {
         using var ping = new Ping();
         for (var i = 0; i < 2; i++)
