@@ -357,7 +357,7 @@ public class MainForm : Form
         await LoadDevices();
     }
 
-    static List<string> SplitCsv(string line)
+    internal static List<string> SplitCsv(string line)
     {
         var outp = new List<string>();
         var cur = new System.Text.StringBuilder();
