@@ -402,6 +402,7 @@ public class MainForm : Form
         // Stop checks before the modal message so no further requests go out with the rejected
         // session.
         _engine.Stop();
+        _hb.Dispose();
         TokenStore.Clear();
         MessageBox.Show(msg + "\n\nThe app will close. Start it again to sign in.", "CCTV Tracker");
         _signedOut = true; _exiting = true; Close();
