@@ -117,7 +117,9 @@ public class MainForm : Form
         // first reported counts use the server's devices.
         Shown += async (_, _) =>
         {
-            await LoadDevices();
+            // A list the service cannot give now is reported; monitoring still starts, and Refresh
+            // list loads it later.
+            try { await LoadDevices(); } catch (ApiException ex) { MessageBox.Show(ex.Message, "CCTV Tracker"); }
             _engine.Start();
             _hb.Start();
         };
@@ -126,8 +128,8 @@ public class MainForm : Form
     static ModernButton Btn(string text, Func<Task> click, ButtonKind kind = ButtonKind.Secondary)
     {
         var b = new ModernButton { Text = text, Kind = kind, AutoSize = true, Height = 36, Margin = new Padding(0, 0, 8, 4) };
-        // Only ApiException is turned into a message box. Any other exception is not caught here.
-        b.Click += async (_, _) => { try { await click(); } catch (ApiException ex) { MessageBox.Show(ex.Message, "CCTV Tracker"); } };
+        // A service refusal or a file that cannot be read is turned into a message box.
+        b.Click += async (_, _) => { try { await click(); } catch (Exception ex) when (ex is ApiException or IOException) { MessageBox.Show(ex.Message, "CCTV Tracker"); } };
         return b;
     }
 

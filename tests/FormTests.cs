@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -27,9 +26,26 @@ public class FormTests
             // Closing the window only hides it to the tray; the tray menu's Exit ends it.
             form.Close();
             Assert.False(form.IsDisposed || form.Visible);
-            var tray = (NotifyIcon)typeof(MainForm).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
-            tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
+            Stand.Exit(form);
             Assert.True(form.IsDisposed);
+        });
+    }
+
+    [Fact]
+    public async Task MainForm_says_when_the_list_cannot_be_loaded_or_the_CSV_file_read()
+    {
+        var session = await new ApiClient(Stand.Url).Login(Stand.Email, Stand.Password, 2);
+        var csv = Path.GetTempFileName();
+        Stand.OnUiThread(() =>
+        {
+            var form = new MainForm(new ApiClient("http://127.0.0.1:9/"), session);
+            Assert.StartsWith("Cannot reach the CCTV Tracker service.", Stand.MessageFrom(form.Show));
+
+            // Another program holds the file open.
+            using (new FileStream(csv, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Contains(csv, Stand.MessageFrom(Stand.All<Button>(form).Single(b => b.Text == "Import CSV").PerformClick, csv));
+            Assert.False(form.IsDisposed);
+            Stand.Exit(form);
         });
     }
 

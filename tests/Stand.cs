@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Reflection;
 using Xunit;
 
 // The tests share the stand-in's data and the files under %AppData%\CctvTracker.
@@ -81,6 +82,41 @@ internal static class Stand
             Assert.True(sw.Elapsed < TimeSpan.FromSeconds(20), "timed out");
             await Task.Delay(50);
         }
+    }
+
+    /// <summary>
+    /// Runs the action while answering the dialogs it opens: an Open dialog gets the file, and a
+    /// message box is closed. Returns the message box's text.
+    /// </summary>
+    public static string MessageFrom(Action open, string? file = null)
+    {
+        string? text = null;
+        using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += (_, _) =>
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+                if (f.GetType().Name == "MessageBoxForm")
+                {
+                    text = (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f);
+                    f.Close();
+                }
+                else if (f.GetType().Name == "DialogForm" && file != null)
+                {
+                    All<ComboBox>(f).Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                    All<Button>(f).Single(b => b.Text == "Open").PerformClick();
+                }
+        };
+        answer.Start();
+        open();
+        Pump(() => text != null);
+        return text!;
+    }
+
+    /// <summary>Ends the program as the tray menu's Exit does.</summary>
+    public static void Exit(MainForm form)
+    {
+        var tray = (NotifyIcon)typeof(MainForm).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+        tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
     }
 
     public static IEnumerable<T> All<T>(Control root) =>
