@@ -401,6 +401,9 @@ public class MainForm : Form
 
     void ForceSignOut(string msg)
     {
+        // The engine and the heartbeat may both report the refusal; only the first one signs out.
+        if (_signedOut) return;
+        _signedOut = true;
         // Stop checks before the modal message so no further requests go out with the rejected
         // session.
         _engine.Stop();

@@ -16,6 +16,8 @@ public class MonitorEngine : IDisposable
     private readonly SemaphoreSlim _gate = new(60);
     private readonly List<StatusEvent> _pending = [];
     private readonly object _lock = new();
+    // Checks of one cycle run in parallel, so their log lines are appended one at a time.
+    private static readonly object _logLock = new();
     private CancellationTokenSource? _cts;
 
     private static string QueueFile =>
@@ -252,7 +254,7 @@ public class MonitorEngine : IDisposable
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(LogFile)!);
-            File.AppendAllText(LogFile, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  {line}{Environment.NewLine}");
+            lock (_logLock) File.AppendAllText(LogFile, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  {line}{Environment.NewLine}");
         }
         catch { }
     }
