@@ -410,6 +410,6 @@ public class MainForm : Form
         _hb.Dispose();
         TokenStore.Clear();
         MessageBox.Show(msg + "\n\nThe app will close. Start it again to sign in.", "CCTV Tracker");
-        _signedOut = true; _exiting = true; Close();
+        _exiting = true; Close();
     }
 }
