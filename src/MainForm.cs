@@ -73,7 +73,7 @@ public class MainForm : Form
         // ---- summary strip ----
         var summary = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = Theme.Page, Padding = new Padding(20, 8, 20, 4) };
         summary.Controls.Add(_summary);
-        var header = Theme.Header("CCTV TRACKER", $"{session.Customer?.Company ?? "Live monitoring"}" + (session.Site != null ? $" - {session.Site.Name}" : ""), out _);
+        var header = Theme.Header("CCTV TRACKER", (session.Customer?.Company ?? "Live monitoring") + (session.Site != null ? $" - {session.Site.Name}" : ""), out _);
         Controls.Add(summary);
         Controls.Add(bar);
         Controls.Add(header);
@@ -240,7 +240,7 @@ public class MainForm : Form
         // Removed devices are also dropped from the selection.
         foreach (var gone in _cardMap.Keys.Where(k => !ids.Contains(k)).ToList())
         {
-            _cards.Controls.Remove(_cardMap[gone]!); _cardMap[gone]!.Dispose(); _cardMap.Remove(gone); _sel.Remove(gone);
+            _cards.Controls.Remove(_cardMap[gone]); _cardMap[gone].Dispose(); _cardMap.Remove(gone); _sel.Remove(gone);
         }
         int idx = 0;
         foreach (var d in devs)
